@@ -8,7 +8,7 @@ using Launcher.Models;
 
 namespace Launcher.Services;
 
-public sealed class LauncherUpdateService
+public sealed class LauncherUpdateService ( string updateUrl )
 {
     private readonly HttpClient _httpClient = new ();
 
@@ -23,7 +23,7 @@ public sealed class LauncherUpdateService
 
     public async Task<LauncherUpdateInfo?> CheckAsync ( CancellationToken cancellationToken )
     {
-        var manifestUrl = "https://downloads.game-updates.example/launcher-update/latest.json";
+        var manifestUrl = updateUrl;
         var manifestRequest = $"{manifestUrl}?v={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
         var json = await _httpClient.GetStringAsync ( manifestRequest, cancellationToken );
         var update = JsonSerializer.Deserialize<LauncherUpdateInfo> ( json, new JsonSerializerOptions
@@ -37,7 +37,7 @@ public sealed class LauncherUpdateService
 
     public async Task StartUpdateAsync ( LauncherUpdateInfo update, CancellationToken cancellationToken )
     {
-        var updateBase = new Uri ( "https://downloads.game-updates.example/launcher-update/latest.json" );
+        var updateBase = new Uri ( updateUrl );
         var downloadUri = new Uri ( updateBase, update.FileName );
         var downloadPath = Path.Combine ( Path.GetTempPath (), $"IxvabexLauncher-{Guid.NewGuid():N}.exe" );
 
