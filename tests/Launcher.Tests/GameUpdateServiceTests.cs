@@ -28,10 +28,12 @@ public sealed class GameUpdateServiceTests
     }
 
     [Fact]
-    public async Task UpdateInstallsFilesAndRecordsVersionThenFetchesNothingWhenUpToDate ()
+    public async Task UpdateInstallsFilesFromServerAndRecordsVersionThenFetchesNothingWhenUpToDate ()
     {
         var folder = TestFiles.NewFolder ();
         var settings = LayOutRepository ( folder, "1.1.0", TestFiles.Sha256 ( Data ) );
+        using var server = TestFiles.Serve ( Path.Combine ( folder, "repository" ), out var rootUrl );
+        settings.LatestInfoUrl = rootUrl + "latest.json";
 
         await new GameUpdateService ().UpdateAsync ( settings, CancellationToken.None );
 

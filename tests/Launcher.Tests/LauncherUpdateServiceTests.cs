@@ -7,7 +7,9 @@ public sealed class LauncherUpdateServiceTests
 {
     private static async Task<LauncherUpdateInfo?> CheckAsync ( string latestJson )
     {
-        using var server = TestFiles.Serve ( new Dictionary<string, string> { ["/launcher-update/latest.json"] = latestJson }, out var rootUrl );
+        var folder = TestFiles.NewFolder ();
+        TestFiles.Write ( Path.Combine ( folder, "launcher-update", "latest.json" ), latestJson );
+        using var server = TestFiles.Serve ( folder, out var rootUrl );
         return await new LauncherUpdateService ( rootUrl + "launcher-update/latest.json" ).CheckAsync ( CancellationToken.None );
     }
 
@@ -26,7 +28,9 @@ public sealed class LauncherUpdateServiceTests
     [Fact]
     public async Task StartUpdateRejectsWrongHashAndDeletesDownload ()
     {
-        using var server = TestFiles.Serve ( new Dictionary<string, string> { ["/launcher-update/Launcher.exe"] = "new launcher" }, out var rootUrl );
+        var folder = TestFiles.NewFolder ();
+        TestFiles.Write ( Path.Combine ( folder, "launcher-update", "Launcher.exe" ), "new launcher" );
+        using var server = TestFiles.Serve ( folder, out var rootUrl );
         var service = new LauncherUpdateService ( rootUrl + "launcher-update/latest.json" );
         var update = new LauncherUpdateInfo { Version = "1.2.0", FileName = "Launcher.exe", Sha256 = TestFiles.Sha256 ( "other launcher" ) };
         var downloads = Directory.GetFiles ( Path.GetTempPath (), "IxvabexLauncher-*.exe" ).Length;

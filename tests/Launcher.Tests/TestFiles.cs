@@ -37,8 +37,8 @@ internal static class TestFiles
         return File.ReadAllText ( path ).Trim ();
     }
 
-    /// <summary>Serves the given paths from 127.0.0.1 until disposed; returns the server's root URL.</summary>
-    public static HttpListener Serve ( IReadOnlyDictionary<string, string> files, out string rootUrl )
+    /// <summary>Serves the files under a folder from 127.0.0.1 until disposed; returns the server's root URL.</summary>
+    public static HttpListener Serve ( string folder, out string rootUrl )
     {
         var probe = new TcpListener ( IPAddress.Loopback, 0 );
         probe.Start ();
@@ -54,9 +54,10 @@ internal static class TestFiles
             while ( listener.IsListening )
             {
                 var context = await listener.GetContextAsync ();
-                var found = files.TryGetValue ( context.Request.Url!.AbsolutePath, out var text );
-                context.Response.StatusCode = found ? 200 : 404;
-                await context.Response.OutputStream.WriteAsync ( System.Text.Encoding.UTF8.GetBytes ( text ?? string.Empty ) );
+                var path = Path.Combine ( folder, context.Request.Url!.AbsolutePath.TrimStart ( '/' ) );
+                context.Response.StatusCode = File.Exists ( path ) ? 200 : 404;
+                if ( File.Exists ( path ) )
+                    await context.Response.OutputStream.WriteAsync ( await File.ReadAllBytesAsync ( path ) );
                 context.Response.Close ();
             }
         } );
