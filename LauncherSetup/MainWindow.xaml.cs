@@ -344,11 +344,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // ProgID is not registered.
         var wscriptShellType = Type.GetTypeFromProgID("WScript.Shell")
             ?? throw new InvalidOperationException("WScript.Shell COM object is not available.");
-        var shell = Activator.CreateInstance(wscriptShellType)
+        dynamic shell = Activator.CreateInstance(wscriptShellType)
             ?? throw new InvalidOperationException("Could not create WScript.Shell instance.");
 
-        dynamic shellObject = shell;
-        dynamic shortcut = shellObject.CreateShortcut(shortcutPath);
+        dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = targetPath;
         shortcut.WorkingDirectory = workingDirectory;
         shortcut.IconLocation = iconSourcePath;

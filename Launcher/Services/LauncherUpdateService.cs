@@ -23,8 +23,7 @@ public sealed class LauncherUpdateService ( string updateUrl )
 
     public async Task<LauncherUpdateInfo?> CheckAsync ( CancellationToken cancellationToken )
     {
-        var manifestUrl = updateUrl;
-        var manifestRequest = $"{manifestUrl}?v={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
+        var manifestRequest = $"{updateUrl}?v={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
         var json = await _httpClient.GetStringAsync ( manifestRequest, cancellationToken );
         var update = JsonSerializer.Deserialize<LauncherUpdateInfo> ( json, new JsonSerializerOptions
         {
