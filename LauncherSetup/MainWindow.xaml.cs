@@ -170,15 +170,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private static void BrowseFolder(System.Action<string> assign, string initialPath)
     {
-        var selectedPath = Path.GetPathRoot(initialPath);
-        if (string.IsNullOrWhiteSpace(selectedPath))
+        var fallbackPath = Path.GetPathRoot(initialPath);
+        if (string.IsNullOrWhiteSpace(fallbackPath))
         {
-            selectedPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            fallbackPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         }
 
         using var dialog = new System.Windows.Forms.FolderBrowserDialog
         {
-            InitialDirectory = Directory.Exists(initialPath) ? initialPath : selectedPath,
+            InitialDirectory = Directory.Exists(initialPath) ? initialPath : fallbackPath,
             ShowNewFolderButton = true
         };
 
